@@ -123,6 +123,10 @@ namespace SheetCleaner
                 TaskDialog.Show(title, "Не удалось удалить выбранные листы и виды.\n\n" + ex.Message);
                 return Result.Failed;
             }
+            finally
+            {
+                transaction.Dispose();
+            }
         }
 
         /// <summary>

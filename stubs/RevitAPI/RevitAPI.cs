@@ -181,7 +181,7 @@ namespace Autodesk.Revit.DB
         RolledBack
     }
 
-    public class Transaction
+    public class Transaction : IDisposable
     {
         private readonly Document _document;
         private TransactionStatus _status = TransactionStatus.Uninitialized;
@@ -217,6 +217,15 @@ namespace Autodesk.Revit.DB
         public bool HasStarted() => _status != TransactionStatus.Uninitialized;
 
         public TransactionStatus GetStatus() => _status;
+
+        /// <summary>Rolls back a transaction that is still started, as Revit does.</summary>
+        public void Dispose()
+        {
+            if (_status == TransactionStatus.Started)
+            {
+                RollBack();
+            }
+        }
 
         private TransactionStatus End(TransactionStatus status)
         {
